@@ -217,16 +217,17 @@ namespace Rockman2NsfEditor
 
     private void textBoxSoundData_KeyUp(object sender, KeyEventArgs e)
     {
-      // The line shown in the status bar is one-based, taken from the caret position.
+      // The line shown in the status bar is one-based, taken from the caret position. It counts from
+      // the first line's index, which is 0 on Windows and 1 under Mono.
       int index = ((TextBox)sender).SelectionStart;
-      int line = ((TextBox)sender).GetLineFromCharIndex(index) + 1;
+      int line = ((TextBox)sender).GetLineFromCharIndex(index) - ((TextBox)sender).GetLineFromCharIndex(0) + 1;
       tsslLineNum.Text = "Line:" + line;
     }
 
     private void textBoxSoundData_MouseUp(object sender, MouseEventArgs e)
     {
       int index = ((TextBox)sender).SelectionStart;
-      int line = ((TextBox)sender).GetLineFromCharIndex(index) + 1;
+      int line = ((TextBox)sender).GetLineFromCharIndex(index) - ((TextBox)sender).GetLineFromCharIndex(0) + 1;
       tsslLineNum.Text = "Line:" + line;
     }
 
