@@ -174,8 +174,8 @@ namespace Rockman2NsfEditor
             List<Bounds> boundslist = new List<Bounds>();
             int pathcnt = 0;
 
-            // A zero or negative entry address means the channel is unused.
-            if (chaddr <= 0) return;
+            // A negative entry address (a zero pointer) means the channel is unused.
+            if (chaddr < 0) return;
 
             while (true)
             {

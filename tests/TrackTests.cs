@@ -60,6 +60,16 @@ namespace Rockman2NsfEditor.Tests
       Assert.Contains("04 02 Label1", hex);
       _encoder.EncodeTrack(2, 0xD00, hex);
       Assert.Equal(hex, _decoder.DecodeTrack(2, Option(false, false)));
+
+      // A channel entry at body offset 0 (NES 8000) is walked and labelled too.
+      _nsf.Body[0] = 0x4A;
+      _nsf.Body[1] = 0x09;
+      _nsf.Body[0xAD7] = 0x00;
+      _nsf.Body[0xAD8] = 0x80;
+      text = _decoder.DecodeTrack(0, Option(true, true));
+      Assert.Contains("SQ1_Entry:", text);
+      _encoder.EncodeTrack(3, 0xE00, text);
+      Assert.Equal(text, _decoder.DecodeTrack(3, Option(true, true)));
     }
 
     [Fact]
