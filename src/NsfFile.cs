@@ -207,9 +207,7 @@ namespace Rockman2NsfEditor
 
 		public int GetChannelEntryAddr(int trackno, ChannelType ct, bool bCalcLastBank = false)
 		{
-			// The track address is always read without the last-bank mapping, whatever the caller
-			// passes.
-			int a = GetTrackAddr(trackno,false);
+			int a = GetTrackAddr(trackno,bCalcLastBank);
 			// Channel pointers follow one leading byte at the track address, two bytes per channel
 			// in enum order. Example: TRI is 2*2+1 = 5.
 			int b = ((byte)ct) * 2+1;

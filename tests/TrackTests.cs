@@ -179,6 +179,8 @@ namespace Rockman2NsfEditor.Tests
       Assert.Equal(0xC00, _nsf.GetTrackAddr(2));
       _nsf.SetTrackAddr(1, 0xF00, true);
       Assert.Equal(0xF00, _nsf.GetTrackAddr(1, true));
+      Array.Copy(_nsf.Body, 0xAD6, _nsf.Body, 0xF00, 11);
+      Assert.Equal(0xAE1, _nsf.GetChannelEntryAddr(1, NsfFile.ChannelType.SQ1, true));
 
       var split = DynamicJson.Parse("{\"music_attr\":\"0F\",\"track_addr_type\":\"HL\",\"track_addr_low\":\"A50\",\"track_addr_high\":\"A60\",\"track_addr_bank\":\"A70\"}");
       var nsf = new NsfFile(TestNsf.Write(_dir), split);
