@@ -74,6 +74,7 @@ namespace Rockman2NsfEditor
       if (Path.GetExtension(strs[0]).ToLower() == ".nsf")
       {
         _nsfFileName = strs[0];
+        _tmpNsfFileName = null;
         // Every part that works on the file is rebuilt from the new file and the settings, so a
         // later drop replaces all state from an earlier one.
         _nsfFile = new NsfFile(_nsfFileName, _setting);
@@ -200,8 +201,7 @@ namespace Rockman2NsfEditor
     {
       try
       {
-        // The address box is read as hex, so "8A50" is 0x8A50. A non-hex value throws
-        // FormatException, which this catch does not handle.
+        // The address box is read as hex, so "8A50" is 0x8A50.
         int prgSize =
             _trackEncoder.EncodeTrack(cbWriteTrack.SelectedIndex, Convert.ToInt32(textBoxWriteAddr.Text, 16), textBoxSoundData.Lines);
         // The edit is kept in the in-memory NsfFile and only written to _tmp_.nsf next to the
@@ -211,6 +211,19 @@ namespace Rockman2NsfEditor
       }
       catch (NsfEditorException ex)
       {
+        MessageBox.Show(ex.Message);
+      }
+      catch (NsfEditorOutOfBoundsException ex)
+      {
+        MessageBox.Show(ex.Message);
+      }
+      catch (FormatException ex)
+      {
+        MessageBox.Show(ex.Message);
+      }
+      catch (ArgumentException ex)
+      {
+        // An empty address box or a leading minus sign.
         MessageBox.Show(ex.Message);
       }
     }

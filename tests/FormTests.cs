@@ -84,12 +84,39 @@ namespace Rockman2NsfEditor.Tests
     }
 
     [Fact]
+    public void EncodeShowsABadAddressOrATrackThatDoesNotFitInAMessage()
+    {
+      DropAndDecode(TestNsf.Write(_dir), 0);
+      foreach (var addr in new[] { "ZZ", "", "FF8" })
+      {
+        Get<TextBox>("textBoxWriteAddr").Text = addr;
+        int shown = 0;
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (s, e) =>
+        {
+          foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != _form).ToArray())
+          {
+            shown++;
+            f.Close();
+          }
+        };
+        timer.Start();
+        TestNsf.Call(_form, "btnEncode_Click", _form, EventArgs.Empty);
+        timer.Stop();
+        Assert.Equal(1, shown);
+      }
+    }
+
+    [Fact]
     public void PlayStartsTheNamedPlayerOnlyWhenOneIsSet()
     {
       var nsf = TestNsf.Write(_dir);
       var player = Path.Combine(_dir, "player.sh");
       File.WriteAllText(player, "#!/bin/sh\necho \"$@\" > \"$0.args\"\n");
       System.Diagnostics.Process.Start("chmod", "+x " + player).WaitForExit();
+      DropAndDecode(nsf, 0);
+      TestNsf.Call(_form, "btnEncode_Click", _form, EventArgs.Empty);
+      // A new drop plays the dropped file again, not the earlier file's _tmp_.nsf.
       TestNsf.Call(_form, "Form1_DragDrop", _form, TestNsf.Drop(nsf));
       Get<ComboBox>("cbWriteTrack").SelectedIndex = 2;
       var setting = Get<object>("_setting");
