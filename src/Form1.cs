@@ -213,17 +213,10 @@ namespace Rockman2NsfEditor
       {
         MessageBox.Show(ex.Message);
       }
-      catch (NsfEditorOutOfBoundsException ex)
+      catch (Exception ex) when (ex is NsfEditorOutOfBoundsException || ex is FormatException || ex is ArgumentException)
       {
-        MessageBox.Show(ex.Message);
-      }
-      catch (FormatException ex)
-      {
-        MessageBox.Show(ex.Message);
-      }
-      catch (ArgumentException ex)
-      {
-        // An empty address box or a leading minus sign.
+        // A write past the file's space, or an address box that is not hex, is empty or starts
+        // with a minus sign.
         MessageBox.Show(ex.Message);
       }
     }
