@@ -52,7 +52,7 @@ namespace Rockman2NsfEditor
 
 		private void SetSpaces()
 		{
-            // With no space list, one space runs from the track table, or from 2774 if there is
+            // With no space list, one space runs from the track table, or from 0xAD6 if there is
             // none, to the buffer length minus 7.
             if (!_setting.space() || _setting.space == null)
             {
@@ -60,7 +60,7 @@ namespace Rockman2NsfEditor
                 if (_setting.track_addr())
                     Spaces[0] = new Bounds(Convert.ToInt32((string)_setting.track_addr, 16), _buffer.Length - 7);
                 else
-                    Spaces[0] = new Bounds(2774, _buffer.Length - 7);
+                    Spaces[0] = new Bounds(0xAD6, _buffer.Length - 7);
             }
             else
             {
@@ -132,15 +132,15 @@ namespace Rockman2NsfEditor
                 ret = (Body[addr_low + trackno]) + (Body[addr_high + trackno] << 8);
             }
 
-            if (bCalcLastBank && 49152 <= ret)
+            if (bCalcLastBank && 0xC000 <= ret)
             {
                 // Offsets at or above 0xC000 map to the last 16 KB of Body. Example: 0xC010 with a
                 // 0x10000-byte Body gives 0x10 + 0xC000 = 0xC010.
-                return ret - 49152 + Body.Length - 16384;
+                return ret - 0xC000 + Body.Length - 0x4000;
             }
             else
             {
-                if (40960 <= ret)
+                if (0xA000 <= ret)
                 {
                     if (_setting.track_addr_bank() && _setting.track_addr_bank != null)
                     {
@@ -212,13 +212,13 @@ namespace Rockman2NsfEditor
 			// in enum order. Example: TRI is 2*2+1 = 5.
 			int b = ((byte)ct) * 2+1;
 			int ret = (Body[ a + b]) + (Body[a + b+1] << 8);
-			if (bCalcLastBank && 49152 <= ret)
+			if (bCalcLastBank && 0xC000 <= ret)
 			{
-				return ret - 49152 + Body.Length - 16384;
+				return ret - 0xC000 + Body.Length - 0x4000;
 			}
 			else
 			{
-				if (40960 <= ret)
+				if (0xA000 <= ret)
 				{
 					if (_setting.track_addr_bank() && _setting.track_addr_bank != null)
 					{
@@ -233,13 +233,13 @@ namespace Rockman2NsfEditor
 		public int GetJumpAddr(int trackno, int fetchaddr, bool bCalcLastBank = false)
 		{
 			int ret = (Body[fetchaddr]) + (Body[fetchaddr + 1] << 8);
-			if (bCalcLastBank && 49152 <= ret)
+			if (bCalcLastBank && 0xC000 <= ret)
 			{
-				return ret - 49152 + Body.Length - 16384;
+				return ret - 0xC000 + Body.Length - 0x4000;
 			}
 			else
 			{
-				if (40960 <= ret)
+				if (0xA000 <= ret)
 				{
 					
 					if (_setting.track_addr_bank() && _setting.track_addr_bank != null)
