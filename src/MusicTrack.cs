@@ -124,9 +124,9 @@ namespace Rockman2NsfEditor
                                 // Address operands must have been given a label in the first pass;
                                 // a target reached only from an unwalked path fails here.
                                 int addr = _nsfFile.GetJumpAddr(Trackno, i);
-                                int ling = labelary[addr];
-                                if (ling == 0) throw new NsfEditorException("Label not assigned:" + addr.ToString("X4"));
-                                s += " Label" + ling;
+                                int labelno = labelary[addr];
+                                if (labelno == 0) throw new NsfEditorException("Label not assigned:" + addr.ToString("X4"));
+                                s += " Label" + labelno;
                                 i+=2;
                             }
                         }
@@ -354,10 +354,10 @@ namespace Rockman2NsfEditor
                     int offset = labelAssign[kvp.Value];
                     int naddr = _nsfFile.GetNesAddr(offset);
                     // Addresses are stored little-endian: NES address 0x8A3C becomes 3C then 8A.
-                    byte z = (byte)(naddr&0xFF);
-                    byte v = (byte)((naddr >> 8)&0xFF);
-                    _nsfFile.WriteByte(kvp.Key,z);
-                    _nsfFile.WriteByte(kvp.Key + 1,v);
+                    byte low = (byte)(naddr&0xFF);
+                    byte high = (byte)((naddr >> 8)&0xFF);
+                    _nsfFile.WriteByte(kvp.Key,low);
+                    _nsfFile.WriteByte(kvp.Key + 1,high);
                     continue;
                 }
                 // A reference to a label never defined stops the encode; bytes already written by

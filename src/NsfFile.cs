@@ -157,24 +157,24 @@ namespace Rockman2NsfEditor
 
 		public void SetTrackAddr(int trackno, int offset, bool bCalcLastBank = false)
 		{
-			int data_to_pass = offset;
+			int nesaddr = offset;
 			byte bank = 2;
 			if (bCalcLastBank && offset>= Body.Length - 0x4000)
 			{
 				// This is the inverse of the last-bank branch in GetTrackAddr. The last 0x4000
 				// bytes of Body are addressed from 0xC000.
-				data_to_pass = offset - ( Body.Length - 0x4000) + 0xC000;
+				nesaddr = offset - ( Body.Length - 0x4000) + 0xC000;
 			}
 			else {
-				data_to_pass = offset + 0x8000;
+				nesaddr = offset + 0x8000;
 
 				if (_setting.track_addr_bank() && _setting.track_addr_bank != null)
 				{
 					// This inverts the bank shift in GetTrackAddr. Each 0x2000 taken off the
 					// address adds 2 to the bank byte, so the result stays below 0xC000.
-					while (data_to_pass >= 0xC000)
+					while (nesaddr >= 0xC000)
 					{
-						data_to_pass -= 0x2000;
+						nesaddr -= 0x2000;
 						bank += 2;
 					}
 				}
@@ -186,15 +186,15 @@ namespace Rockman2NsfEditor
             if ((string)_setting.track_addr_type == "LE")
             {
                 id = Convert.ToInt32((string)_setting.track_addr, 16);
-                Body[id + trackno * 2] = (byte)((data_to_pass) & 0xff);
-                Body[id + trackno * 2 + 1] = (byte)((data_to_pass >> 8) & 0xff);
+                Body[id + trackno * 2] = (byte)((nesaddr) & 0xff);
+                Body[id + trackno * 2 + 1] = (byte)((nesaddr >> 8) & 0xff);
             }
             else
             {
                 addr_low = Convert.ToInt32((string)_setting.track_addr_low, 16);
                 addr_high = Convert.ToInt32((string)_setting.track_addr_high, 16);
-                Body[addr_low + trackno] = (byte)((data_to_pass) & 0xff);
-                Body[addr_high + trackno] = (byte)((data_to_pass >> 8) & 0xff);
+                Body[addr_low + trackno] = (byte)((nesaddr) & 0xff);
+                Body[addr_high + trackno] = (byte)((nesaddr >> 8) & 0xff);
             }
             if (_setting.track_addr_bank() && _setting.track_addr_bank != null)
             {
@@ -207,11 +207,11 @@ namespace Rockman2NsfEditor
 
 		public int GetChannelEntryAddr(int trackno, ChannelType ct, bool bCalcLastBank = false)
 		{
-			int a = GetTrackAddr(trackno,bCalcLastBank);
+			int trkaddr = GetTrackAddr(trackno,bCalcLastBank);
 			// Channel pointers follow one leading byte at the track address, two bytes per channel
 			// in enum order. Example: TRI is 2*2+1 = 5.
-			int b = ((byte)ct) * 2+1;
-			int ret = (Body[ a + b]) + (Body[a + b+1] << 8);
+			int choffset = ((byte)ct) * 2+1;
+			int ret = (Body[ trkaddr + choffset]) + (Body[trkaddr + choffset+1] << 8);
 			if (bCalcLastBank && 0xC000 <= ret)
 			{
 				return ret - 0xC000 + Body.Length - 0x4000;
@@ -281,12 +281,12 @@ namespace Rockman2NsfEditor
 
 		public TrackType GetTrackType(int n)
 		{
-			byte id = Convert.ToByte((string)_setting.music_attr,16);
+			byte attr = Convert.ToByte((string)_setting.music_attr,16);
 			int ta = GetTrackAddr(n);
 			// A pointer outside Body marks the track invalid before Body is indexed.
 			if (ta < 0 || Body.Length <= ta ) return TrackType.Invalid;
 			// not a SE 
-			if (Body[ta] == id) return TrackType.Music;
+			if (Body[ta] == attr) return TrackType.Music;
 			else return TrackType.SE;
 		}
 
