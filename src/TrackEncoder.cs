@@ -22,23 +22,23 @@ namespace Rockman2NsfEditor
         {
             List<string> list = new List<string>();
             list.AddRange(strary);
-            List<string> lines2;
-            Dictionary<string, string> dictionary =
-                AbstractTrack.ParseHeader(list, out lines2);
-            if (!dictionary.ContainsKey("@type"))
+            List<string> trimmed;
+            Dictionary<string, string> header =
+                AbstractTrack.ParseHeader(list, out trimmed);
+            if (!header.ContainsKey("@type"))
                 throw new NsfEditorException("No @type declaration");
-            string typ = dictionary["@type"];
+            string typ = header["@type"];
             switch (typ.ToLower())
             {
                 // The address is recorded before encoding; when encoding throws, the next attempt
                 // overwrites it with the new space's address.
-                case "music": _nsfFile.SetTrackAddr(trackno, addr); return this.EncodeMusic(trackno, addr, dictionary, lines2);
-                case "se": _nsfFile.SetTrackAddr(trackno, addr); return this.EncodeSE(trackno, addr, dictionary, lines2);
+                case "music": _nsfFile.SetTrackAddr(trackno, addr); return this.EncodeMusic(trackno, addr, header, trimmed);
+                case "se": _nsfFile.SetTrackAddr(trackno, addr); return this.EncodeSE(trackno, addr, header, trimmed);
                 case "null": return 0;
                 // A ref track reuses the address already stored for @reftrack (read as hex), so
                 // the referenced track must come earlier in the file list.
                 case "ref":
-                    int reftrack = Convert.ToInt32(dictionary["@reftrack"], 16);
+                    int reftrack = Convert.ToInt32(header["@reftrack"], 16);
                     int reftrackpos = _nsfFile.GetTrackAddr(reftrack);
                     _nsfFile.SetTrackAddr(trackno, reftrackpos);
                     return 0;
@@ -52,18 +52,18 @@ namespace Rockman2NsfEditor
             out List<string> errMsgs)
         {
             int trackno = 0;
-            int fsize = fileList.Count;
+            int filecnt = fileList.Count;
             int spaceno = 0;
             int[] pos = new int[_nsfFile.Spaces.Length];
             errMsgs = new List<string>();
-            bool ltype = (string)_setting.track_addr_type == "LE";
-            if (ltype)
+            bool littleEndian = (string)_setting.track_addr_type == "LE";
+            if (littleEndian)
             {
                 int trackaddr = Convert.ToInt32((string)_setting.track_addr, 16);
                 // Little-endian track tables take two bytes per track from track_addr, so the
                 // first space starts past the table when it overlaps. E.g. track_addr 8000 and 10
                 // files put pos[0] at 0x8014 or later.
-                pos[0] = Math.Max(trackaddr + fsize * 2, _nsfFile.Spaces[0].From);
+                pos[0] = Math.Max(trackaddr + filecnt * 2, _nsfFile.Spaces[0].From);
             }
             else
             {
@@ -128,8 +128,8 @@ namespace Rockman2NsfEditor
             Dictionary<string, string> header,
             List<string> lines)
         {
-            SETrack sETrack = new SETrack(_setting, trackno, addr, _nsfFile);
-            return sETrack.Encode(header, lines);
+            SETrack seTrack = new SETrack(_setting, trackno, addr, _nsfFile);
+            return seTrack.Encode(header, lines);
         }
 
         private string DictionaryToStr(Dictionary<string, string> dic)
