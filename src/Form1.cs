@@ -202,8 +202,7 @@ namespace Rockman2NsfEditor
       try
       {
         // The address box is read as hex, so "8A50" is 0x8A50.
-        int prgSize =
-            _trackEncoder.EncodeTrack(cbWriteTrack.SelectedIndex, Convert.ToInt32(textBoxWriteAddr.Text, 16), textBoxSoundData.Lines);
+        _trackEncoder.EncodeTrack(cbWriteTrack.SelectedIndex, Convert.ToInt32(textBoxWriteAddr.Text, 16), textBoxSoundData.Lines);
         // The edit is kept in the in-memory NsfFile and only written to _tmp_.nsf next to the
         // executable, so the dropped file is never overwritten.
         _tmpNsfFileName = Program.ExecDirectoryPath + "_tmp_.nsf";

@@ -27,7 +27,7 @@ namespace Rockman2NsfEditor
             if (option == null ) option = DynamicJson.Parse("{}");
             if( option.preTab() && (bool)option.preTab ) pastr = "\t";
             else pastr = "";
-            dynamic useMnemonic = option.useMnemonic() && (bool)option.useMnemonic;
+            bool useMnemonic = option.useMnemonic() && (bool)option.useMnemonic;
 
             
             int[] labelary, pathary, chaddrs;
@@ -195,7 +195,7 @@ namespace Rockman2NsfEditor
                     pathary[(chaddr + (pathcnt++))] = 1;
                 }
 
-                switch ((byte)opcode)
+                switch (opcode)
                 {
                     // Opcode 04 is followed by a 2-byte target, so the target is read at the two
                     // bytes just consumed (pathcnt-2).
