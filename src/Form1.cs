@@ -208,14 +208,10 @@ namespace Rockman2NsfEditor
         _tmpNsfFileName = Program.ExecDirectoryPath + "_tmp_.nsf";
         _nsfFile.SaveFile(_tmpNsfFileName);
       }
-      catch (NsfEditorException ex)
+      catch (Exception ex) when (ex is NsfEditorException || ex is NsfEditorOutOfBoundsException || ex is FormatException || ex is ArgumentException)
       {
-        MessageBox.Show(ex.Message);
-      }
-      catch (Exception ex) when (ex is NsfEditorOutOfBoundsException || ex is FormatException || ex is ArgumentException)
-      {
-        // A write past the file's space, or an address box that is not hex, is empty or starts
-        // with a minus sign.
+        // A bad track text, a write past the file's space, or an address box that is not hex, is
+        // empty or starts with a minus sign.
         MessageBox.Show(ex.Message);
       }
     }
